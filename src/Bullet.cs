@@ -5,6 +5,7 @@ public partial class Bullet : NetworkBehaviour
 {
     public float maxDistance;
     public float speed;
+    private Vector3 startPosition;
 
     public uint SenderNpcNetID{ get; set; }
     public uint SenderDroneNetID { get; set; }

@@ -2,6 +2,8 @@ using UnityEngine;
 
 public partial class CameraController : MonoBehaviour
 {
+    private GameObject mDrone;
+
     private void Update()
     {
         if (mDrone)

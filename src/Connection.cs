@@ -3,7 +3,9 @@ using UnityEngine;
 public partial class Connection
 {
 
+	private GameObject _node;
 	private float _costSoFar;
+	private GameObject _cameFrom;
 	private float _estimatedHeuristicCost;
 	
 	/// <summary>

@@ -54,7 +54,7 @@ public class CustomNetworkManager : NetworkManager
 
         if (gameManager && !gameManager.GetGameStarted())
         {
-            gameManager.CallCmdComputePlayers();
+            gameManager.CmdComputePlayers();
         }
     }
 }

@@ -19,6 +19,9 @@ public partial class DroneController : NetworkBehaviour
 
     public List<GameObject> characters = new List<GameObject>();
     public List<GameObject> anchors = new List<GameObject>();
+    public GameObject anchorCenter;
+    public GameObject anchorPrefab;
+    private List<GameObject> _closestNodes;
 
     private Rigidbody2D _rigidBody2D;
     private CircleCollider2D colliderZOC;

@@ -3,6 +3,7 @@ using UnityEngine;
 public partial class Electric : MonoBehaviour {
 
 
+    public GameObject ElectricityPrefab;
     private int stay;
 
 

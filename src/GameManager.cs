@@ -10,6 +10,9 @@ public partial class GameManager : NetworkBehaviour {
     /// </summary>
     [SyncVar(hook = nameof(OnGameStart))] private bool m_GameStarted;
     private Text PlayersRemainingText;
+    public GameObject m_GameText;
+    public GameObject m_ControlsPanel;
+    public GameObject m_GameEndingScreen;
     
 
     /// <summary>

@@ -6,6 +6,7 @@ public partial class GroundGun : NetworkBehaviour
     public float transformationSpeed;
     public float scaleUpperTreshold;
     public float scaleLowerTreshold;
+    public GameObject actualGun;
     private bool scalingUp;
     private float defaultScale;
 

@@ -7,6 +7,7 @@ using UnityEngine.UI;
 public partial class GunSpawner : NetworkBehaviour
 {
     public int mNumberOfGuns;
+    public GameObject[] mGunPrefabs;
     public Transform[] mGunSpawnPoints;
     public float spawnInterval;
     public float waveDelay;

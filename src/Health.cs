@@ -6,6 +6,8 @@ using UnityEngine.Networking;
 public partial class Health : NetworkBehaviour
 {
     public int maxHealth = 10;
+    public GameObject healthbar;
+    private Vector3 offset;
     int health;
 
     Transform green;
@@ -78,8 +80,8 @@ public partial class Health : NetworkBehaviour
                     //Destroy and remove authority on client
                     if (d.hasAuthority)
                     {
-                        d.CallCmd_RemoveLocalAuthority(npc.gameObject);
-                        d.CallCmd_RemoveNpc(npc.gameObject);
+                        d.Cmd_RemoveLocalAuthority(npc.gameObject);
+                        d.Cmd_RemoveNpc(npc.gameObject);
 
                         npc.GetComponent<NPCController>().Free(d.gameObject);
                         npc.GetComponent<NPCController>().groundGunToTake = null;
@@ -106,7 +108,7 @@ public partial class Health : NetworkBehaviour
                 //Detach Gun
                 if (npc.Gun != null)
                 {
-                    npc.CallCmd_InstantiateGroundGun(npc.Gun.level, transform.position);
+                    npc.Cmd_InstantiateGroundGun(npc.Gun.level, transform.position);
                 }
 
             }
@@ -123,7 +125,7 @@ public partial class Health : NetworkBehaviour
                 {
                     drone.RemoveNpc(character.gameObject);
                     if (drone.hasAuthority)
-                        drone.CallCmd_RemoveLocalAuthority(character.gameObject);
+                        drone.Cmd_RemoveLocalAuthority(character.gameObject);
                 }
 
                 Destroy(drone.GetComponent<CircleCollider2D>());

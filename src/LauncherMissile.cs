@@ -7,6 +7,9 @@ public partial class LauncherMissile : NetworkBehaviour
 
     //Syncvars
 
+    [SyncVar]
+    private Vector3 Target;
+
     public Vector3 NetworkTarget
     {
         get
@@ -21,6 +24,8 @@ public partial class LauncherMissile : NetworkBehaviour
 
     //
 
+    public GameObject AOE;
+    public GameObject ExplosionPrefab;
     private Movement movement;
 
     void Awake()
@@ -49,16 +54,16 @@ public partial class LauncherMissile : NetworkBehaviour
             List<GameObject> npcs = NPCUtils.GetAllNPCsInZone(AOE.GetComponent<CircleCollider2D>(), 1f);
             foreach (GameObject npc in npcs)
             {
-                CallCmd_ChangeStatus(npc, NPCController.Status.Stun);
+                Cmd_ChangeStatus(npc, NPCController.Status.Stun);
             }
-            CallCmd_Explosion(AOE, gameObject);
+            Cmd_Explosion(AOE, gameObject);
         }
     }
     #region Commands
     [Command]
     void Cmd_Explosion(GameObject AOE, GameObject grenade)
     {
-        CallRpc_Explosion(AOE, grenade);
+        Rpc_Explosion(AOE, grenade);
     }
     [Command]
     void Cmd_Explosion2(GameObject AOE, GameObject grenade)
@@ -75,7 +80,7 @@ public partial class LauncherMissile : NetworkBehaviour
     void Cmd_ChangeStatus(GameObject npc, NPCController.Status status)
     {
         npc.GetComponent<NPCController>().ChangeStatus(status);
-        CallRpc_ChangeStatus(npc, status);
+        Rpc_ChangeStatus(npc, status);
     }
     #endregion
     #region ClientRPC
@@ -83,7 +88,7 @@ public partial class LauncherMissile : NetworkBehaviour
     void Rpc_Explosion(GameObject AOE, GameObject grenade)
     {
         Instantiate(ExplosionPrefab, grenade.transform.position, Quaternion.identity);
-        CallCmd_Explosion2(AOE, grenade);
+        Cmd_Explosion2(AOE, grenade);
     }
 
     [ClientRpc]

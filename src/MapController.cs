@@ -30,6 +30,7 @@ public partial class MapController : MonoBehaviour
     }
 
     //Objects
+    private GameObject mMapMask;
     Camera mMinimapCamera;
 
     Text ZoneClosingText;

@@ -5,6 +5,7 @@ public partial class Movement : MonoBehaviour {
     private float _InitOrientation;
     private Rigidbody2D _rigidBody2D;
 
+    public Vector3 Velocity;
     public float MaxVelocity;
 
     public float AngularVelocity;

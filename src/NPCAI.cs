@@ -42,6 +42,15 @@ public partial class NPCAI : MonoBehaviour
         }
     }
 
+    private GameObject _leader;
+    private GameObject _enemyDrone;
+    private List<GameObject> _followers;
+    private List<GameObject> closestNodes;
+    private List<GameObject> path;
+    private Vector3 _distanceFromLeader;
+    private Vector3 oldPosition;
+    private GameObject[] drones;
+
     private CircleCollider2D groupCollider;
     private NPCController npcController;
 

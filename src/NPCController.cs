@@ -8,8 +8,11 @@ public partial class NPCController : NetworkBehaviour {
     private ActualGun gun;
     private Animator gunAnimator;
     private NPCAI ai;
+    private GameObject ownerDrone;
+    private Vector3 mousePosition;
 
     public float whiskerLength;
+    public GameObject StunController;
 
     public ActualGun Gun {
         get;

@@ -10,6 +10,7 @@ public partial class NPCSpawner : NetworkBehaviour
     //we need a list of the spawn points, no condition to check what points to place
     public int mNumberOfEnemies;
     public Transform[] mNPCAllSpawnPoints;
+    public GameObject mNPCPrefab;
     public float spawnInterval;
     public float waveDelay;
     public float intervalIncrease;

@@ -10,9 +10,11 @@ public partial class NetworkUI : MonoBehaviour
     public Button m_BackButton;
     public Button m_QuitButton;
     public Text m_IpAddressText;
+    public GameObject m_ServerPanel;
 
     [Header("Controls Panel")]
     public Button m_ControlsButton;
+    public GameObject m_ControlPanel;
 
     bool isJoining;
 

@@ -3,6 +3,8 @@ using UnityEngine;
 
 
 public partial class Node : MonoBehaviour {
+	private Dictionary<GameObject, float> _connections;
+
 	// Use this for initialization
 	void Start () 
 	{

@@ -10,6 +10,7 @@ public partial class PathFinding : MonoBehaviour {
 	/// </summary>
 	private static string[] layerMasks = {"Objects", "Nodes", "Water"};
 	public float distanceTreshold;
+	private static GameObject[] nodes;
 
 	void Start () {
 		nodes = GameObject.FindGameObjectsWithTag("PathNode");	

@@ -10,6 +10,7 @@ public partial class PathNode
 		this.heuristic = heuristic;
 	}
 
+	public GameObject node;
 	public float curCost;
 	public PathNode parent;
 	public float heuristic;

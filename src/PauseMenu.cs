@@ -10,6 +10,7 @@ public partial class PauseMenu : NetworkBehaviour
     /// </summary>
     public static bool m_GameIsPaused = false;
     GameManager m_GameManager;
+    public GameObject m_PauseMenu;
 
     void Start()
     {

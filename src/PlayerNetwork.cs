@@ -10,6 +10,7 @@ public partial class PlayerNetwork : NetworkBehaviour
 
     private NetworkInstanceId m_NetId;
     private GameManager gm;
+    public GameObject m_DronePrefab;
 
     //Attributes
 
@@ -35,7 +36,7 @@ public partial class PlayerNetwork : NetworkBehaviour
     {
         NetworkisPlaying = newIsPlaying;
 
-        FindObjectOfType<GameManager>().CallCmdComputePlayers();
+        FindObjectOfType<GameManager>().CmdComputePlayers();
     }
 
     //Methods (from client to server)
@@ -104,7 +105,7 @@ public partial class PlayerNetwork : NetworkBehaviour
         GameObject playerSpawns = GameObject.Find("PlayerSpawns");
         GameObject drone = Instantiate(m_DronePrefab, playerSpawns.transform.Find("Player" + playerNumber).position, new Quaternion(0, 0, 0, 0));
         NetworkServer.SpawnWithClientAuthority(drone, player);
-        CallRpc_SetLocalObjects(player, drone, playerNumber);
+        Rpc_SetLocalObjects(player, drone, playerNumber);
     }
 
     [ClientRpc]

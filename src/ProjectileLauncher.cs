@@ -5,6 +5,9 @@ public partial class ProjectileLauncher : NetworkBehaviour
 {
     public float Cooldown;
     private float _CooldownRemaining;
+    public GameObject AOE;
+    public GameObject Projectile;
+    private GameObject currentAOE;
 
     SpriteRenderer _GrenadeSpriteRenderer;
 
@@ -105,7 +108,7 @@ public partial class ProjectileLauncher : NetworkBehaviour
 
         NetworkServer.Spawn(aoe);
         NetworkServer.Spawn(projectile);
-        CallRpc_ShouldSeeAOE(aoe);
+        Rpc_ShouldSeeAOE(aoe);
     }
 
     void UNetVersion()

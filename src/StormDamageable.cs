@@ -35,7 +35,7 @@ public class StormDamageable : NetworkBehaviour
             while (damageTimer >= damageTickTime)
             {
                 damageTimer -= damageTickTime;
-                health.CallCmd_TakeDamage((damagePerTick)*(mc.mResizeRounds-mc.CurrentRound+1));
+                health.Cmd_TakeDamage((damagePerTick)*(mc.mResizeRounds-mc.CurrentRound+1));
             }
         }
 	}

@@ -25,8 +25,8 @@ public class ZoneOfInfluence : NetworkBehaviour
             Movement m = collision.GetComponentInParent<Movement>();
 
             if(npc.GetComponent<NPCController>().IsFree()){
-                droneController.CallCmd_AssignLocalAuthority(zoneOfInfluence, npc);
-                droneController.CallCmd_AddNpc(npc);                             
+                droneController.Cmd_AssignLocalAuthority(zoneOfInfluence, npc);
+                droneController.Cmd_AddNpc(npc);                             
                 npc.GetComponent<NPCController>().SetDroneOwner(zoneOfInfluence);
             }            
         }
@@ -50,8 +50,8 @@ public class ZoneOfInfluence : NetworkBehaviour
             {
                 Debug.Log("OnTriggerExit2D inside " + (zoneOfInfluence == null));
 
-                droneController.CallCmd_RemoveLocalAuthority(npc);
-                droneController.CallCmd_RemoveNpc(npc);
+                droneController.Cmd_RemoveLocalAuthority(npc);
+                droneController.Cmd_RemoveNpc(npc);
                 npc.GetComponent<NPCController>().Free(zoneOfInfluence);
                 npc.GetComponent<NPCController>().groundGunToTake = null;
             }
