@@ -68,6 +68,7 @@ public class Runner
             if (sprite != null && sprite.enabled) Engine.Print(g.name + " at " + g.transform.position);
             Text text = g.GetComponent<Text>();
             if (text != null && text.text != "") Engine.Print(g.name + ": " + text.text);
+            if (g.GetComponent<Button>() != null) Engine.Print("[" + g.name + "]");
         }
         Camera camera = Camera.main;
         if (camera != null) Engine.Print("Camera at " + camera.transform.position + " size " + camera.orthographicSize);
