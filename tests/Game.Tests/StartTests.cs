@@ -64,7 +64,8 @@ public class StartTests : Play
         Assert.Null(Find("PausePanel"));
         Do("press Escape", "click ExitButton");
         Assert.True(Engine.QuitRequested);
-        Do("click MenuButton", "wait 0.1");
+        Do("click MenuButton");
+        runner.Frame();
         Assert.Equal("Menu", Engine.SceneName);
         Assert.False(NetworkServer.active);
     }
