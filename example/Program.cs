@@ -16,10 +16,8 @@ public static class Program
             lines.CompleteAdding();
         }) { IsBackground = true }.Start();
 
-        Scenes.Register();
-        Engine.LoadScene("Menu");
         var runner = new Runner(realTime: true);
-        runner.Frame();
+        runner.Start();
         while (!Engine.QuitRequested)
         {
             if (lines.TryTake(out string line)) runner.Execute(line);

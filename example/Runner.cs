@@ -16,6 +16,15 @@ public class Runner
 
     public Runner(bool realTime) { this.realTime = realTime; }
 
+    // Builds the scenes and loads "Menu"; its scripts have started when this returns.
+    public void Start()
+    {
+        Scenes.Register();
+        Engine.LoadScene("Menu");
+        Frame();
+        Frame();
+    }
+
     public void Frame()
     {
         Engine.Frame(Step);

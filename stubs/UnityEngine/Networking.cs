@@ -170,7 +170,7 @@ namespace UnityEngine.Networking
         public bool isLocalPlayer => identity != null && identity.isLocalPlayer;
         public bool hasAuthority => identity != null && identity.hasAuthority;
         public NetworkInstanceId netId => identity != null ? identity.netId : default;
-        public NetworkConnection connectionToServer => NetworkClient.active ? NetworkClient.connection : null;
+        public NetworkConnection connectionToServer => NetworkClient.active && netId.Value != 0 ? NetworkClient.connection : null;
         [field: NonSerialized] protected uint syncVarDirtyBits { get; private set; }
 
         public virtual void OnStartServer() { }
@@ -224,7 +224,12 @@ namespace UnityEngine.Networking
             return true;
         }
 
-        public static void Destroy(GameObject obj) => Object.Destroy(obj);
+        public static void Destroy(GameObject obj)
+        {
+            NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
+            if (identity != null) identity.netId = default;
+            Object.Destroy(obj);
+        }
     }
 
     public static class NetworkClient
@@ -240,6 +245,14 @@ namespace UnityEngine.Networking
         public int networkPort = 7777;
         public GameObject playerPrefab;
         public string offlineScene, onlineScene;
+
+        static NetworkManager()
+        {
+            Engine.beforeUpdate += Net.Poll;
+            Engine.endOfFrame += Net.EndOfFrame;
+            Engine.sceneLoaded += Net.SceneLoaded;
+            Engine.reset += Net.Reset;
+        }
 
         void Awake()
         {
@@ -300,13 +313,6 @@ namespace UnityEngine.Networking
         internal static bool hosting;
         static int nextConnectionId = 1;
 
-        static Net()
-        {
-            Engine.beforeUpdate += Poll;
-            Engine.endOfFrame += EndOfFrame;
-            Engine.sceneLoaded += SceneLoaded;
-            Engine.reset += Reset;
-        }
 
         internal static void Call(Action action)
         {
@@ -326,7 +332,7 @@ namespace UnityEngine.Networking
             if (target != null) Call(() => entry.call(target, reader));
         }
 
-        static void SceneLoaded(string scene)
+        internal static void SceneLoaded(string scene)
         {
             if (!hosting || scene != NetworkManager.singleton.onlineScene) return;
             hosting = false;
@@ -363,7 +369,7 @@ namespace UnityEngine.Networking
             return writer.ToArray();
         }
 
-        static void Poll()
+        internal static void Poll()
         {
             if (NetworkServer.active && listener != null)
             {
@@ -397,7 +403,7 @@ namespace UnityEngine.Networking
             if (link.closed) NetworkManager.singleton.StopClient();
         }
 
-        static void EndOfFrame()
+        internal static void EndOfFrame()
         {
             foreach (NetworkBehaviour b in Engine.Objects.SelectMany(g => g.components).OfType<NetworkBehaviour>().ToList())
                 foreach ((FieldInfo f, string hook) in Hooks(b.GetType()))

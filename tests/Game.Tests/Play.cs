@@ -16,10 +16,8 @@ public abstract class Play : IDisposable
         Engine.Reset();
         Engine.Out = screen;
         PauseMenu.m_GameIsPaused = false;
-        Scenes.Register();
-        Engine.LoadScene("Menu");
         runner = new Runner(realTime);
-        runner.Frame();
+        runner.Start();
     }
 
     protected void Do(params string[] commands)
