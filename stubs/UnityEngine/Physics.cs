@@ -124,15 +124,14 @@ namespace UnityEngine
         // After each fixed step: enter, stay and exit messages for each touching pair.
         internal static void Step()
         {
-            Collider2D[] all = All(-1).ToArray();
+            var all = All(-1).Select(c => (c, body: c.Body, center: c.Center, radius: c.Radius)).ToArray();
             var now = new HashSet<(Collider2D, Collider2D)>();
             for (int i = 0; i < all.Length; i++)
                 for (int j = i + 1; j < all.Length; j++)
                 {
-                    Collider2D a = all[i], b = all[j];
-                    Rigidbody2D ba = a.Body, bb = b.Body;
-                    if (ba == null && bb == null || ba == bb || ignored.Contains((a.gameObject.layer, b.gameObject.layer))) continue;
-                    if ((a.Center - b.Center).magnitude < a.Radius + b.Radius) now.Add((a, b));
+                    var (a, b) = (all[i], all[j]);
+                    if (a.body == null && b.body == null || a.body == b.body || ignored.Contains((a.c.gameObject.layer, b.c.gameObject.layer))) continue;
+                    if ((a.center - b.center).magnitude < a.radius + b.radius) now.Add((a.c, b.c));
                 }
             foreach (var pair in now) Notify(pair, touching.Contains(pair) ? "Stay" : "Enter");
             foreach (var pair in touching.Where(p => !now.Contains(p)).ToList()) Notify(pair, "Exit");

@@ -1,19 +1,22 @@
-// Stand-in for the game engine's UI: a Text prints each change on an active object; a Button runs onClick.
+// Stand-in for the game engine's UI: a Text shows on the console; a Button runs onClick.
 using System;
+using System.Linq;
 
 namespace UnityEngine.UI
 {
     public class Text : Component
     {
-        string value = "";
-        public string text
+        public string text = "";
+        [System.NonSerialized] string shown = "";
+
+        // At the end of each frame the screen shows each active Text whose words changed.
+        internal static void Show()
         {
-            get => value;
-            set
+            foreach (Text t in Engine.objects.SelectMany(g => g.components).OfType<Text>().ToList())
             {
-                if (this.value == value) return;
-                this.value = value ?? "";
-                if (gameObject != null && gameObject.activeInHierarchy) Engine.Print(gameObject.name + ": " + this.value);
+                string now = t.gameObject.activeInHierarchy ? t.text ?? "" : "";
+                if (now != t.shown) Engine.Print(t.gameObject.name + ": " + now);
+                t.shown = now;
             }
         }
     }
