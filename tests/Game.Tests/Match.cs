@@ -56,7 +56,7 @@ public class Match : Play
     }
 
     // Moves the pointer onto a world point.
-    public void Aim(Vector3 world)
+    public static void Aim(Vector3 world)
     {
         Camera camera = Camera.main;
         Vector3 p = (world - camera.transform.position) * (360 / camera.orthographicSize);

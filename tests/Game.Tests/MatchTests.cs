@@ -58,11 +58,11 @@ public class MatchTests : IClassFixture<Match>
     public void T04_KeysMouseAndWheelShapeTheFormation()
     {
         Vector3 center = Drone.anchorCenter.transform.position;
-        match.Aim(center + new Vector3(0, 10, 0));
+        Match.Aim(center + new Vector3(0, 10, 0));
         match.Run(0.1f);
         Assert.Equal(90, Drone.anchorCenter.transform.rotation.eulerAngles.z, 1);
         Input.SetKey(KeyCode.Mouse1, true);
-        match.Aim(center + new Vector3(-10, 0, 0));
+        Match.Aim(center + new Vector3(-10, 0, 0));
         match.Run(0.1f);
         Assert.Equal(90, Drone.anchorCenter.transform.rotation.eulerAngles.z, 1);
         Input.SetKey(KeyCode.Mouse1, false);
@@ -94,7 +94,7 @@ public class MatchTests : IClassFixture<Match>
         NPCController armed = Drone.characters.Select(c => c.GetComponent<NPCController>()).First(n => n.GunLevel() > 0);
         Assert.Same(armed.Gun, armed.GetComponentInChildren<ActualGun>());
 
-        match.Aim(match.Rival.transform.position);
+        Match.Aim(match.Rival.transform.position);
         Input.SetKey(KeyCode.Mouse0, true);
         Assert.True(match.RunUntil(() => Match.All<Bullet>().Length > 0, 2));
         Input.SetKey(KeyCode.Mouse0, false);
@@ -127,7 +127,7 @@ public class MatchTests : IClassFixture<Match>
         Assert.True(match.Capture(2));
         match.Run(1);
         GameObject npc = Drone.characters[0];
-        match.Aim(npc.transform.position);
+        Match.Aim(npc.transform.position);
         match.Do("down Space");
         match.Run(0.1f);
         GameObject aoe = Match.All<SpriteRenderer>().Select(s => s.gameObject).Single(g => g.name == "AOE");
@@ -159,7 +159,7 @@ public class MatchTests : IClassFixture<Match>
             NPCController target = match.Free.OrderBy(n => (n.transform.position - Drone.transform.position).magnitude).First();
             Vector3 toTarget = target.transform.position - Drone.transform.position;
             match.Steer(toTarget.magnitude > 15 ? toTarget : toTarget.magnitude < 13 ? -1 * toTarget : Vector3.zero);
-            match.Aim(target.transform.position);
+            Match.Aim(target.transform.position);
             return Match.All<NPCController>().Any(n => n.IsDead);
         }, 60);
         Input.SetKey(KeyCode.Mouse0, false);
