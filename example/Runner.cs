@@ -68,13 +68,15 @@ public class Runner
         catch (Exception e) { Engine.Print(e.GetType().Name + ": " + e.Message); }
     }
 
+    static string Path(Transform t) => t.parent == null ? t.gameObject.name : Path(t.parent) + "/" + t.gameObject.name;
+
     public static void Look()
     {
         Engine.Print("--- look: " + Engine.SceneName);
         foreach (GameObject g in Engine.Objects)
         {
             SpriteRenderer sprite = g.GetComponent<SpriteRenderer>();
-            if (sprite != null && sprite.enabled) Engine.Print(g.name + " at " + g.transform.position);
+            if (sprite != null && sprite.enabled) Engine.Print(Path(g.transform) + " at " + g.transform.position + (g.transform.localScale.x != 1 ? " scale " + g.transform.localScale.x : ""));
             Text text = g.GetComponent<Text>();
             if (text != null && text.text != "") Engine.Print(g.name + ": " + text.text);
             if (g.GetComponent<Button>() != null) Engine.Print("[" + g.name + "]");
