@@ -111,7 +111,6 @@ namespace UnityEngine.Networking
         public NetworkWriter() { writer = new BinaryWriter(stream); }
         public void Write(short value) => writer.Write(value);
         public void Write(bool value) => writer.Write(value);
-        public void Write(uint value) => writer.Write(value);
         public void Write(NetworkInstanceId value) => writer.Write(value.Value);
         public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
         public void WritePackedUInt32(uint value) => writer.Write(value);
@@ -271,6 +270,7 @@ namespace UnityEngine.Networking
             try
             {
                 Net.listener = new TcpListener(IPAddress.Loopback, networkPort);
+                Net.listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 Net.listener.Start();
             }
             catch (SocketException e) { Debug.LogError("StartHost failed: " + e.Message); Net.listener = null; return; }

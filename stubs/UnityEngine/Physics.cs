@@ -113,7 +113,7 @@ namespace UnityEngine
                 if (t < 0 || t > distance || t >= bestT) continue;
                 bestT = t;
                 Vector2 point = origin + d * t;
-                best = new RaycastHit2D { collider = c, point = point, normal = q <= 0 ? -1 * d : (point - c.Center).normalized };
+                best = new RaycastHit2D { collider = c, point = point, normal = q <= 0 ? -d : (point - c.Center).normalized };
             }
             return best;
         }

@@ -32,7 +32,10 @@ public class EndTests : Match
     {
         Assert.True(Capture(2));
         GameObject[] captured = Drone.characters.ToArray();
-        Assert.True(Chase(() => new Vector3(-90, 0, 0), () => Drone.IsDead, 20));
+        Transform green = Drone.GetComponent<Health>().healthbar.transform.Find("Green");
+        Assert.True(Chase(() => new Vector3(-90, 0, 0), () => green.localScale.x < 1, 20));
+        Assert.Equal(0.5f, green.localScale.x, 3);
+        Assert.True(RunUntil(() => Drone.IsDead, 2.1f));
         Run(0.1f);
         Assert.Empty(Drone.characters);
         Assert.All(captured, npc => Assert.True(npc.GetComponent<NPCController>().IsFree()));

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
-using Xunit.Sdk;
 
 // A match started from the start: this program hosts, another program joins, Enter starts it.
 // After the start the frames run as fast as they can, and the helpers play as a user would.
@@ -77,11 +75,4 @@ public class Match : Play
         return Chase(() => All<GroundGun>().OrderBy(g => (g.transform.position - Drone.transform.position).magnitude)
             .Select(g => g.transform.position).DefaultIfEmpty(Drone.transform.position).First(), armed, 60);
     }
-}
-
-// Runs a class's tests in the order of their names, for tests that share one match.
-public class ByName : ITestCaseOrderer
-{
-    public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
-        testCases.OrderBy(t => t.TestMethod.Method.Name);
 }

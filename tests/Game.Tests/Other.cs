@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,8 +8,15 @@ using System.Text;
 // Another program on this machine: the start (example/) run as a child process and fed commands.
 public sealed class Other : IDisposable
 {
+    static readonly List<Other> started = new List<Other>();
     readonly Process process;
     readonly StringBuilder shown = new StringBuilder();
+
+    // Ends the programs that a test left running, as when its setup failed.
+    public static void EndAll()
+    {
+        foreach (Other other in started.ToList()) other.Dispose();
+    }
 
     public Other()
     {
@@ -19,6 +27,7 @@ public sealed class Other : IDisposable
         process = Process.Start(start);
         process.OutputDataReceived += (_, e) => { lock (shown) shown.Append(e.Data).Append('\n'); };
         process.BeginOutputReadLine();
+        started.Add(this);
     }
 
     public string Screen { get { lock (shown) return shown.ToString(); } }
@@ -37,5 +46,6 @@ public sealed class Other : IDisposable
     {
         if (!process.HasExited) process.Kill();
         process.WaitForExit();
+        started.Remove(this);
     }
 }

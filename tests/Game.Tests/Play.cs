@@ -17,6 +17,7 @@ public class Play : IDisposable
 
     public Play(bool realTime = false)
     {
+        Other.EndAll();
         Engine.Reset();
         Engine.Out = screen;
         PauseMenu.m_GameIsPaused = false;
@@ -54,7 +55,7 @@ public class Play : IDisposable
         var other = new Other();
         others.Add(other);
         other.Tell("click JoinButton");
-        Assert.True(Until(() => other.Screen.Contains("IpAddress: 127.0.0.1")));
+        Assert.True(Until(() => other.Screen.Contains("IpAddress: 127.0.0.1")), "Join found nothing:\n" + other.Screen + "\nhost:\n" + screen);
         return other;
     }
 
@@ -62,7 +63,7 @@ public class Play : IDisposable
     {
         Other other = Join();
         other.Tell("click ConnectButton");
-        Assert.True(Until(() => Shows("Players: " + (others.Count(o => !o.HasExited) + 1) + " | Viewers: 0")));
+        Assert.True(Until(() => Shows("Players: " + (others.Count(o => !o.HasExited) + 1) + " | Viewers: 0")), "Connect failed:\n" + other.Screen + "\nhost:\n" + screen);
         return other;
     }
 
