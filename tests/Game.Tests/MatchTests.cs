@@ -123,25 +123,33 @@ public class MatchTests : Match
     public void AGrenadeStunsTheNPCsInItsAreaAndStunnedNPCsAreLeftBehind()
     {
         Assert.True(Capture(2));
+        Do("scroll -10");
+        Assert.True(Chase(() => new Vector3(-9, -9, 0), () => (Drone.transform.position - new Vector3(-9, -9, 0)).magnitude < 1, 10));
         Run(1);
-        GameObject npc = Drone.characters[0];
-        Match.Aim(npc.transform.position);
+        Vector3 target = Drone.transform.position + new Vector3(0, 2, 0);
+        Match.Aim(target);
         Do("down Space");
         Run(0.1f);
-        GameObject aoe = Match.All<SpriteRenderer>().Select(s => s.gameObject).Single(g => g.name == "AOE");
+        GameObject area = Match.All<SpriteRenderer>().Select(s => s.gameObject).Single(g => g.name == "AOE");
         Do("up Space");
         Run(0.05f);
-        Assert.False(aoe);
-        Assert.True(Match.All<LauncherMissile>().Length == 1);
+        Assert.False(area);
+        Assert.Single(Match.All<LauncherMissile>());
         Assert.Equal(0.3f, Drone.transform.Find("Grenade").GetComponent<SpriteRenderer>().color.a);
-        Assert.True(RunUntil(() => npc.GetComponent<NPCController>().GetStatus() == NPCController.Status.Stun, 3));
-        Assert.Empty(Match.All<LauncherMissile>());
+        Assert.True(RunUntil(() => Match.All<LauncherMissile>().Length == 0, 3));
+        ExplosionAutoDeleter boom = Match.All<ExplosionAutoDeleter>().Single(e => e.name == "Explosion");
+        Vector3 explosion = boom.transform.position;
+        Assert.True((explosion - target).magnitude < 0.5f);
+        Assert.True(RunUntil(() => !boom, 1.1f));
+        NPCController[] stunned = Match.All<NPCController>().Where(n => n.GetStatus() == NPCController.Status.Stun).ToArray();
+        Assert.All(stunned, n => Assert.True((n.transform.position - explosion).magnitude < 4.5f));
+        NPCController npc = stunned.First(n => !n.IsFree());
         Assert.NotNull(npc.GetComponentInChildren<StunController>());
 
-        Assert.True(Chase(() => Drone.transform.position + new Vector3(0, -20, 0), () => npc.GetComponent<NPCController>().IsFree(), 2));
-        Assert.DoesNotContain(npc, Drone.characters);
+        Assert.True(Chase(() => Drone.transform.position + new Vector3(0, -20, 0), () => npc.IsFree(), 2));
+        Assert.DoesNotContain(npc.gameObject, Drone.characters);
         Assert.Null(npc.GetComponent<NetworkIdentity>().clientAuthorityOwner);
-        Assert.True(RunUntil(() => npc.GetComponent<NPCController>().GetStatus() == NPCController.Status.Normal, 3.5f));
+        Assert.True(RunUntil(() => npc.GetStatus() == NPCController.Status.Normal, 3.5f));
         Assert.Equal(1f, Drone.transform.Find("Grenade").GetComponent<SpriteRenderer>().color.a);
     }
 
