@@ -78,6 +78,7 @@ public class LanTests : Play
             DroneController drone = drones.Single(d => d.transform.position == GameObject.Find("Player" + n).transform.position);
             Assert.Same(drone.skins[n - 1], drone.anchorCenter.transform.Find("DroneSprite").GetComponent<SpriteRenderer>().sprite);
         }
+        Assert.False(CustomNetworkDiscovery.m_Instance.running);
         Assert.False(Find("GameText"));
         Assert.True(Shows("PlayersRemaining: Drones remaining: 2"));
         Assert.True(Shows("ZoneClosing: Phase 1: Gather humans"));
