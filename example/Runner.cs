@@ -80,6 +80,7 @@ public class Runner
             Text text = g.GetComponent<Text>();
             if (text != null && text.text != "") Engine.Print(g.name + ": " + text.text);
             if (g.GetComponent<Button>() != null) Engine.Print("[" + g.name + "]");
+            if (g.GetComponent<AudioSource>()?.mute == true) Engine.Print(g.name + " muted");
         }
         Camera camera = Camera.main;
         if (camera != null) Engine.Print("Camera at " + camera.transform.position + " size " + camera.orthographicSize);
