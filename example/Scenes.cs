@@ -63,6 +63,9 @@ public static class Scenes
         return bar;
     }
 
+    static Transform[] SpawnPoints(GameObject spawner, params (int x, int y)[] at) =>
+        at.Select(p => Make("SpawnPoint", spawner.transform, p.x, p.y).transform).ToArray();
+
     static Sprite[] Sprites(int n) => Enumerable.Range(0, n).Select(i => new Sprite()).ToArray();
 
     public static void Register()
@@ -277,8 +280,7 @@ public static class Scenes
         Identity(npcSpawnerObject);
         var npcSpawner = npcSpawnerObject.AddComponent<NPCSpawner>();
         npcSpawner.mNumberOfEnemies = 12;
-        npcSpawner.mNPCAllSpawnPoints = new[] { (-24, 0), (24, 0), (0, 24), (0, -24), (-12, -12), (12, 12) }
-            .Select(p => Make("SpawnPoint", npcSpawnerObject.transform, p.Item1, p.Item2).transform).ToArray();
+        npcSpawner.mNPCAllSpawnPoints = SpawnPoints(npcSpawnerObject, (-24, 0), (24, 0), (0, 24), (0, -24), (-12, -12), (12, 12));
         npcSpawner.spawnInterval = 0.3f;
         npcSpawner.waveDelay = 5;
         npcSpawner.intervalIncrease = 0.5f;
@@ -289,8 +291,7 @@ public static class Scenes
         Identity(gunSpawnerObject);
         var gunSpawner = gunSpawnerObject.AddComponent<GunSpawner>();
         gunSpawner.mNumberOfGuns = 6;
-        gunSpawner.mGunSpawnPoints = new[] { (-10, 4), (10, -4), (4, 10), (-4, -10), (-28, -12), (28, 12) }
-            .Select(p => Make("SpawnPoint", gunSpawnerObject.transform, p.Item1, p.Item2).transform).ToArray();
+        gunSpawner.mGunSpawnPoints = SpawnPoints(gunSpawnerObject, (-10, 4), (10, -4), (4, 10), (-4, -10), (-28, -12), (28, 12));
         gunSpawner.spawnInterval = 1;
         gunSpawner.waveDelay = 10;
         gunSpawner.intervalIncrease = 1;
