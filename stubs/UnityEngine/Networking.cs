@@ -1,5 +1,7 @@
-// Stand-in for the game engine's networking layer, over loopback only: the world lives on the host;
-// a joined program is a thin client that gets its own player, that player's RPCs and SyncVars.
+// Stand-in for the game engine's networking layer, over loopback only: every program runs the
+// match; the host sends the clients what it spawns, positions, SyncVars and RPCs, and a client sends
+// its commands and the positions of what it owns.
+using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -115,6 +117,23 @@ namespace UnityEngine.Networking
         public void Write(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
         public void WritePackedUInt32(uint value) => writer.Write(value);
         internal byte[] ToArray() => stream.ToArray();
+
+        // A value as the engine's generated code writes it: a GameObject as its netId.
+        internal void WriteValue(object value)
+        {
+            switch (value)
+            {
+                case null: writer.Write(0u); break;
+                case GameObject g: writer.Write(g.GetComponent<NetworkIdentity>()?.netId.Value ?? 0u); break;
+                case Enum e: writer.Write(Convert.ToInt32(e)); break;
+                case Vector3 v: Write(v); break;
+                case Quaternion q: writer.Write(q.x); writer.Write(q.y); writer.Write(q.z); writer.Write(q.w); break;
+                case bool b: writer.Write(b); break;
+                case int i: writer.Write(i); break;
+                case uint u: writer.Write(u); break;
+                case float f: writer.Write(f); break;
+            }
+        }
     }
 
     public class NetworkReader
@@ -127,13 +146,26 @@ namespace UnityEngine.Networking
         public int ReadInt32() => reader.ReadInt32();
         public bool ReadBoolean() => reader.ReadBoolean();
         public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+        internal bool AtEnd => reader.BaseStream.Position >= reader.BaseStream.Length;
+
+        internal object ReadValue(Type type)
+        {
+            if (type == typeof(GameObject)) return ReadGameObject();
+            if (type.IsEnum) return Enum.ToObject(type, reader.ReadInt32());
+            if (type == typeof(Vector3)) return ReadVector3();
+            if (type == typeof(Quaternion)) return new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+            if (type == typeof(bool)) return reader.ReadBoolean();
+            if (type == typeof(int)) return reader.ReadInt32();
+            if (type == typeof(uint)) return reader.ReadUInt32();
+            return reader.ReadSingle();
+        }
     }
 
     public class NetworkIdentity : Component
     {
         public bool localPlayerAuthority;
         [field: NonSerialized] public NetworkInstanceId netId { get; internal set; }
-        [field: NonSerialized] public NetworkConnection clientAuthorityOwner { get; private set; }
+        [field: NonSerialized] public NetworkConnection clientAuthorityOwner { get; internal set; }
         [NonSerialized] internal NetworkConnection playerConnection;
         [NonSerialized] internal bool isLocalPlayer;
 
@@ -142,20 +174,29 @@ namespace UnityEngine.Networking
         {
             get
             {
-                NetworkConnection owner = clientAuthorityOwner ?? playerConnection;
                 return owner != null ? owner.isLocal : NetworkServer.active && netId.Value != 0 && !localPlayerAuthority;
             }
         }
-        public bool AssignClientAuthority(NetworkConnection conn) { clientAuthorityOwner = conn; return true; }
+        public bool AssignClientAuthority(NetworkConnection conn)
+        {
+            clientAuthorityOwner = conn;
+            conn?.link?.Send('A', Net.Message(netId.Value, true));
+            return true;
+        }
         public bool RemoveClientAuthority(NetworkConnection conn)
         {
-            if (clientAuthorityOwner == conn) clientAuthorityOwner = null;
+            if (clientAuthorityOwner != conn) return true;
+            clientAuthorityOwner = null;
+            conn?.link?.Send('A', Net.Message(netId.Value, false));
             return true;
         }
 
+        internal NetworkConnection owner => clientAuthorityOwner ?? playerConnection;
         internal NetworkBehaviour[] Behaviours => gameObject.GetComponentsInChildren<NetworkBehaviour>();
-        internal static NetworkIdentity Find(uint id) =>
-            id == 0 ? null : Engine.Objects.Select(g => g.GetComponent<NetworkIdentity>()).FirstOrDefault(n => n != null && n.netId.Value == id);
+        internal static IEnumerable<NetworkIdentity> All => Engine.objects.Select(g => g.GetComponent<NetworkIdentity>()).Where(n => n != null && n.netId.Value != 0);
+        internal static NetworkIdentity Find(uint id) => All.FirstOrDefault(n => n.netId.Value == id);
+
+        void OnDestroy() => Net.Despawn(this);
     }
 
     public class NetworkBehaviour : MonoBehaviour
@@ -192,13 +233,13 @@ namespace UnityEngine.Networking
         protected void SendCommandInternal(NetworkWriter writer, int channelId, string cmdName)
         {
             if (NetworkServer.active) Net.Run(writer.ToArray(), commands);
-            else NetworkClient.connection?.link?.Send('C', writer.ToArray());
+            else Net.SendCommand(this, 'C', writer.ToArray());
         }
 
         protected void SendRPCInternal(NetworkWriter writer, int channelId, string rpcName)
         {
             Net.Run(writer.ToArray(), rpcs);
-            identity?.playerConnection?.link?.Send('R', writer.ToArray());
+            Net.SendAll('R', writer.ToArray());
         }
     }
 
@@ -214,6 +255,7 @@ namespace UnityEngine.Networking
             if (identity.netId.Value != 0) return;
             identity.netId = new NetworkInstanceId(nextId++);
             foreach (NetworkBehaviour b in identity.Behaviours) Net.Call(b.OnStartServer);
+            foreach (NetworkConnection conn in connections) Net.SendSpawn(identity, conn);
         }
 
         public static bool SpawnWithClientAuthority(GameObject obj, GameObject player)
@@ -226,7 +268,7 @@ namespace UnityEngine.Networking
         public static void Destroy(GameObject obj)
         {
             NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
-            if (identity != null) identity.netId = default;
+            if (identity != null) { Net.Despawn(identity); identity.netId = default; }
             Object.Destroy(obj);
         }
     }
@@ -257,6 +299,7 @@ namespace UnityEngine.Networking
         {
             if (singleton) { Destroy(gameObject); return; }
             singleton = this;
+            Weaver.Patch(GetType().Assembly);
             gameObject.keep = true;
         }
 
@@ -306,17 +349,44 @@ namespace UnityEngine.Networking
         public virtual void OnServerDisconnect(NetworkConnection conn) { }
     }
 
-    // The frame work of the network: accepting, reading links, spawning players, syncing values.
+    // The frame work of the network: accepting, reading links, spawning, moving, syncing values.
     internal static class Net
     {
         internal static TcpListener listener;
         internal static bool hosting;
         static int nextConnectionId = 1;
 
-
         internal static void Call(Action action)
         {
             try { action(); } catch (Exception e) { Engine.PrintException(e); }
+        }
+
+        // Runs a call that came in a message; the patched method it enters runs as written.
+        static void Dispatch(Action action)
+        {
+            Weaver.dispatching = true;
+            try { action(); }
+            catch (TargetInvocationException e) { Engine.PrintException(e.InnerException); }
+            catch (Exception e) { Engine.PrintException(e); }
+            finally { Weaver.dispatching = false; }
+        }
+
+        internal static byte[] Message(params object[] values)
+        {
+            var writer = new NetworkWriter();
+            foreach (object value in values) writer.WriteValue(value);
+            return writer.ToArray();
+        }
+
+        internal static void SendAll(char kind, byte[] payload)
+        {
+            foreach (NetworkConnection conn in NetworkServer.connections) conn.link?.Send(kind, payload);
+        }
+
+        // A client sends commands only for its player and what it has authority over.
+        internal static void SendCommand(NetworkBehaviour b, char kind, byte[] payload)
+        {
+            if (b.isLocalPlayer || b.hasAuthority) NetworkClient.connection?.link?.Send(kind, payload);
         }
 
         // Runs a command or RPC message: the object is found by netId and the delegate by its hash.
@@ -329,15 +399,30 @@ namespace UnityEngine.Networking
             NetworkIdentity identity = NetworkIdentity.Find(reader.ReadPackedUInt32());
             if (identity == null || !registry.TryGetValue(hash, out var entry)) return;
             NetworkBehaviour target = identity.Behaviours.FirstOrDefault(b => entry.type.IsInstanceOfType(b));
-            if (target != null) Call(() => entry.call(target, reader));
+            if (target != null) Dispatch(() => entry.call(target, reader));
+        }
+
+        // Runs a [Command] or [ClientRpc] method sent by the weaver's patch.
+        static void RunCall(NetworkReader reader)
+        {
+            MethodInfo method = Weaver.methods[reader.ReadInt32()];
+            NetworkIdentity identity = NetworkIdentity.Find(reader.ReadPackedUInt32());
+            object[] args = method.GetParameters().Select(p => reader.ReadValue(p.ParameterType)).ToArray();
+            NetworkBehaviour target = identity?.Behaviours.FirstOrDefault(method.DeclaringType.IsInstanceOfType);
+            if (target != null) Dispatch(() => method.Invoke(target, args));
         }
 
         internal static void SceneLoaded(string scene)
         {
-            if (!hosting || scene != NetworkManager.singleton.onlineScene) return;
+            if (scene != NetworkManager.singleton?.onlineScene) return;
+            List<NetworkIdentity> identities = Engine.Objects.Select(g => g.GetComponent<NetworkIdentity>()).Where(n => n != null).ToList();
+            if (!hosting)
+            {
+                for (int i = 0; i < identities.Count && NetworkClient.active; i++) identities[i].netId = new NetworkInstanceId((uint)i + 1);
+                return;
+            }
             hosting = false;
-            foreach (NetworkIdentity identity in Engine.Objects.Select(g => g.GetComponent<NetworkIdentity>()).Where(n => n != null).ToList())
-                NetworkServer.Spawn(identity.gameObject);
+            foreach (NetworkIdentity identity in identities) NetworkServer.Spawn(identity.gameObject);
             Connect(NetworkClient.connection);
         }
 
@@ -346,13 +431,13 @@ namespace UnityEngine.Networking
             NetworkServer.connections.Add(conn);
             Call(() => NetworkManager.singleton.OnServerConnect(conn));
             if (!conn.isConnected) return;
+            foreach (NetworkIdentity spawned in NetworkIdentity.All.ToList()) SendSpawn(spawned, conn);
             GameObject player = Object.Instantiate(NetworkManager.singleton.playerPrefab);
             NetworkIdentity identity = player.GetComponent<NetworkIdentity>();
             identity.playerConnection = conn;
             conn.playerControllers.Add(new PlayerController { gameObject = player });
             NetworkServer.Spawn(player);
             if (conn.isLocal) StartLocalPlayer(identity);
-            else conn.link.Send('P', State(identity, true));
         }
 
         static void StartLocalPlayer(NetworkIdentity identity)
@@ -361,12 +446,60 @@ namespace UnityEngine.Networking
             foreach (NetworkBehaviour b in identity.Behaviours) Call(b.OnStartLocalPlayer);
         }
 
-        static byte[] State(NetworkIdentity identity, bool initial)
+        // Tells a client to make an object from the same prefab: netId, prefab, place, owner, state.
+        internal static void SendSpawn(NetworkIdentity identity, NetworkConnection conn)
+        {
+            int prefab = Engine.assets.IndexOf(identity.gameObject.prefab);
+            if (conn.link == null || prefab < 0) return;
+            var writer = new NetworkWriter();
+            foreach (object value in new object[] { identity.netId.Value, prefab, identity.transform.position, identity.transform.rotation, identity.owner == conn })
+                writer.WriteValue(value);
+            foreach (NetworkBehaviour b in identity.Behaviours) b.OnSerialize(writer, true);
+            conn.link.Send('S', writer.ToArray());
+        }
+
+        static void Spawned(NetworkReader reader)
+        {
+            uint id = reader.ReadPackedUInt32();
+            GameObject prefab = Engine.assets[reader.ReadInt32()];
+            GameObject obj = Object.Instantiate(prefab, reader.ReadVector3(), (Quaternion)reader.ReadValue(typeof(Quaternion)));
+            NetworkIdentity identity = obj.GetComponent<NetworkIdentity>();
+            identity.netId = new NetworkInstanceId(id);
+            bool owned = reader.ReadBoolean(), player = prefab == NetworkManager.singleton.playerPrefab;
+            if (owned && player) identity.playerConnection = NetworkClient.connection;
+            else if (owned) identity.clientAuthorityOwner = NetworkClient.connection;
+            foreach (NetworkBehaviour b in identity.Behaviours) Call(() => b.OnDeserialize(reader, true));
+            if (owned && player) StartLocalPlayer(identity);
+        }
+
+        internal static void Despawn(NetworkIdentity identity)
+        {
+            if (NetworkServer.active && identity.netId.Value != 0) SendAll('D', Message(identity.netId.Value));
+        }
+
+        // The network transform: positions and rotations of spawned objects.
+        static byte[] Positions(Func<NetworkIdentity, bool> which)
         {
             var writer = new NetworkWriter();
-            writer.Write(identity.netId);
-            foreach (NetworkBehaviour b in identity.Behaviours) b.OnSerialize(writer, initial);
+            foreach (NetworkIdentity i in NetworkIdentity.All.Where(i => i.gameObject.prefab != null && which(i)))
+                foreach (object value in new object[] { i.netId.Value, i.transform.position, i.transform.rotation }) writer.WriteValue(value);
             return writer.ToArray();
+        }
+
+        // From a client (conn) only what it owns is moved; on a client, all it does not own.
+        static void Move(byte[] payload, NetworkConnection conn)
+        {
+            var reader = new NetworkReader(payload);
+            Dictionary<uint, NetworkIdentity> identities = NetworkIdentity.All.GroupBy(i => i.netId.Value).ToDictionary(g => g.Key, g => g.First());
+            while (!reader.AtEnd)
+            {
+                identities.TryGetValue(reader.ReadPackedUInt32(), out NetworkIdentity identity);
+                Vector3 position = reader.ReadVector3();
+                var rotation = (Quaternion)reader.ReadValue(typeof(Quaternion));
+                if (identity == null || (conn == null ? identity.hasAuthority : identity.owner != conn)) continue;
+                identity.transform.position = position;
+                identity.transform.rotation = rotation;
+            }
         }
 
         internal static void Poll()
@@ -377,8 +510,10 @@ namespace UnityEngine.Networking
                     Connect(new NetworkConnection { connectionId = nextConnectionId++, link = new Link(listener.AcceptSocket()) });
                 foreach (NetworkConnection conn in NetworkServer.connections.Where(c => c.link != null).ToList())
                 {
-                    foreach (var message in conn.link.Receive())
-                        if (message.kind == 'C') Run(message.payload, NetworkBehaviour.commands);
+                    foreach (var (kind, payload) in conn.link.Receive())
+                        if (kind == 'C') Run(payload, NetworkBehaviour.commands);
+                        else if (kind == 'M') RunCall(new NetworkReader(payload));
+                        else if (kind == 'T') Move(payload, conn);
                     if (!conn.isConnected || conn.link.closed)
                     {
                         conn.Disconnect();
@@ -389,57 +524,114 @@ namespace UnityEngine.Networking
             }
             Link link = NetworkServer.active ? null : NetworkClient.connection?.link;
             if (link == null || Engine.SceneName != NetworkManager.singleton?.onlineScene) return;
+            byte[] positions = null;
             foreach (var (kind, payload) in link.Receive())
             {
-                if (kind == 'R') { Run(payload, NetworkBehaviour.rpcs); continue; }
                 var reader = new NetworkReader(payload);
-                uint id = reader.ReadPackedUInt32();
-                NetworkIdentity identity = kind == 'P' ? Object.Instantiate(NetworkManager.singleton.playerPrefab).GetComponent<NetworkIdentity>() : NetworkIdentity.Find(id);
-                if (identity == null) continue;
-                if (kind == 'P') { identity.netId = new NetworkInstanceId(id); identity.playerConnection = NetworkClient.connection; }
-                foreach (NetworkBehaviour b in identity.Behaviours) Call(() => b.OnDeserialize(reader, kind == 'P'));
-                if (kind == 'P') StartLocalPlayer(identity);
+                if (kind == 'R') Run(payload, NetworkBehaviour.rpcs);
+                else if (kind == 'M') RunCall(reader);
+                else if (kind == 'S') Spawned(reader);
+                else if (kind == 'T') positions = payload;
+                else if (NetworkIdentity.Find(reader.ReadPackedUInt32()) is NetworkIdentity identity)
+                {
+                    if (kind == 'A') identity.clientAuthorityOwner = reader.ReadBoolean() ? NetworkClient.connection : null;
+                    else if (kind == 'D') Object.Destroy(identity.gameObject);
+                    else if (kind == 'V') Weaver.SetSyncVar(identity, reader);
+                    else foreach (NetworkBehaviour b in identity.Behaviours) Call(() => b.OnDeserialize(reader, false));
+                }
             }
+            if (positions != null) Move(positions, null);
             if (link.closed) NetworkManager.singleton.StopClient();
         }
 
         internal static void EndOfFrame()
         {
-            foreach (NetworkBehaviour b in Engine.Objects.SelectMany(g => g.components).OfType<NetworkBehaviour>().ToList())
-                foreach ((FieldInfo f, string hook) in Hooks(b.GetType()))
+            List<NetworkBehaviour> behaviours = Engine.Objects.SelectMany(g => g.components).OfType<NetworkBehaviour>().ToList();
+            foreach (NetworkBehaviour b in behaviours)
+                foreach (FieldInfo f in Weaver.SyncVars(b.GetType()))
                 {
                     object value = f.GetValue(b);
                     bool changed = b.lastValues.TryGetValue(f.Name, out object last) && !Equals(last, value);
                     b.lastValues[f.Name] = value;
-                    if (changed) Engine.Send(b, hook, value);
+                    if (!changed) continue;
+                    string hook = f.GetCustomAttribute<SyncVarAttribute>().hook;
+                    if (hook != null) Engine.Send(b, hook, value);
+                    if (NetworkServer.active && b.netId.Value != 0 && !Weaver.Serializes(b)) SendAll('V', Message(b.netId.Value, Weaver.syncVars.IndexOf(f), value));
                 }
-            foreach (NetworkConnection conn in NetworkServer.connections.Where(c => c.link != null))
-                foreach (PlayerController pc in conn.playerControllers.Where(p => p.gameObject))
+            if (NetworkServer.active)
+            {
+                foreach (NetworkIdentity identity in NetworkIdentity.All.Where(i => i.Behaviours.Any(b => b.Dirty)).ToList())
                 {
-                    NetworkIdentity identity = pc.gameObject.GetComponent<NetworkIdentity>();
-                    if (identity.Behaviours.Any(b => b.Dirty)) conn.link.Send('U', State(identity, false));
+                    var writer = new NetworkWriter();
+                    writer.Write(identity.netId);
+                    foreach (NetworkBehaviour b in identity.Behaviours) b.OnSerialize(writer, false);
+                    SendAll('U', writer.ToArray());
                 }
-            foreach (NetworkBehaviour b in Engine.Objects.SelectMany(g => g.components).OfType<NetworkBehaviour>()) b.ClearDirtyBits();
-        }
-
-        static readonly Dictionary<Type, (FieldInfo, string)[]> hooks = new Dictionary<Type, (FieldInfo, string)[]>();
-        static (FieldInfo, string)[] Hooks(Type type)
-        {
-            if (!hooks.TryGetValue(type, out var found))
-                hooks[type] = found = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
-                    .Select(f => (f, f.GetCustomAttribute<SyncVarAttribute>()?.hook)).Where(h => h.Item2 != null).ToArray();
-            return found;
+                foreach (NetworkConnection conn in NetworkServer.connections.Where(c => c.link != null))
+                    conn.link.Send('T', Positions(i => i.owner != conn));
+            }
+            else NetworkClient.connection?.link?.Send('T', Positions(i => i.hasAuthority));
+            foreach (NetworkBehaviour b in behaviours) b.ClearDirtyBits();
         }
 
         internal static void Reset()
         {
             nextConnectionId = 1;
+            NetworkServer.nextId = 1;
             listener?.Stop();
             listener = null;
             foreach (NetworkConnection conn in NetworkServer.connections.Append(NetworkClient.connection).Where(c => c != null)) conn.link?.Close();
             NetworkServer.connections.Clear();
             NetworkServer.active = NetworkClient.active = hosting = false;
             NetworkClient.connection = null;
+        }
+    }
+
+    // The engine's build step, done at start: each [Command] method called on a client is sent to
+    // run on the host, each [ClientRpc] method called on the host runs there and in every client.
+    internal static class Weaver
+    {
+        internal static List<MethodInfo> methods;
+        internal static List<FieldInfo> syncVars = new List<FieldInfo>();
+        internal static bool dispatching;
+        const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
+        internal static void Patch(Assembly assembly)
+        {
+            if (methods != null) return;
+            Type[] types = assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(NetworkBehaviour))).OrderBy(t => t.MetadataToken).ToArray();
+            methods = types.SelectMany(t => t.GetMethods(Members)).Where(m => m.IsDefined(typeof(CommandAttribute)) || m.IsDefined(typeof(ClientRpcAttribute))).ToList();
+            syncVars = types.SelectMany(t => t.GetFields(Members)).Where(f => f.IsDefined(typeof(SyncVarAttribute))).ToList();
+            var harmony = new Harmony("UnityEngine.Networking");
+            var prefix = new HarmonyMethod(typeof(Weaver).GetMethod(nameof(Prefix), BindingFlags.Static | BindingFlags.NonPublic));
+            foreach (MethodInfo method in methods) harmony.Patch(method, prefix);
+        }
+
+        static bool Prefix(NetworkBehaviour __instance, MethodBase __originalMethod, object[] __args)
+        {
+            if (dispatching) return !(dispatching = false);
+            bool rpc = __originalMethod.IsDefined(typeof(ClientRpcAttribute));
+            byte[] message = Net.Message(new object[] { methods.IndexOf((MethodInfo)__originalMethod), __instance.netId.Value }.Concat(__args).ToArray());
+            if (NetworkServer.active)
+            {
+                if (rpc) Net.SendAll('M', message);
+                return true;
+            }
+            if (rpc) Debug.LogError("RPC Function " + __originalMethod.Name + " called on client.");
+            else Net.SendCommand(__instance, 'M', message);
+            return false;
+        }
+
+        internal static IEnumerable<FieldInfo> SyncVars(Type type) => syncVars.Where(f => f.DeclaringType.IsAssignableFrom(type));
+
+        // A script without its own OnSerialize has its SyncVars sent field by field.
+        internal static bool Serializes(NetworkBehaviour b) => b.GetType().GetMethod(nameof(NetworkBehaviour.OnSerialize)).DeclaringType != typeof(NetworkBehaviour);
+
+        internal static void SetSyncVar(NetworkIdentity identity, NetworkReader reader)
+        {
+            FieldInfo field = syncVars[reader.ReadInt32()];
+            object value = reader.ReadValue(field.FieldType);
+            foreach (NetworkBehaviour b in identity.Behaviours.Where(field.DeclaringType.IsInstanceOfType)) field.SetValue(b, value);
         }
     }
 
