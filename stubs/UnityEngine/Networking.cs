@@ -418,7 +418,7 @@ namespace UnityEngine.Networking
             List<NetworkIdentity> identities = Engine.Objects.Select(g => g.GetComponent<NetworkIdentity>()).Where(n => n != null).ToList();
             if (!hosting)
             {
-                for (int i = 0; i < identities.Count && NetworkClient.active; i++) identities[i].netId = new NetworkInstanceId((uint)i + 1);
+                for (int i = 0; i < identities.Count; i++) identities[i].netId = new NetworkInstanceId((uint)i + 1);
                 return;
             }
             hosting = false;

@@ -103,4 +103,24 @@ public class LanTests : Play
         Do("press Escape", "click MenuButton", "wait 0.5");
         Assert.Contains("[HostButton]", Look(staying));
     }
+
+    [Fact]
+    public void AJoinedPlayerSeesTheMatchAndFliesItsOwnDroneFromItsOwnProgram()
+    {
+        var host = new Other();
+        others.Add(host);
+        host.Tell("click HostButton");
+        Do("click JoinButton");
+        Assert.True(Until(() => Shows("IpAddress: 127.0.0.1")));
+        Do("click ConnectButton");
+        Assert.True(Until(() => Shows("NetworkPlayersText: Players: 2 | Viewers: 0")));
+        host.Tell("press Return");
+        Assert.True(Until(() => Shows("Drones remaining: 2") && Shows("Phase 1: Gather humans") && Object.FindObjectsOfType<NPCController>().Length > 0));
+        Assert.False(Find("GameText"));
+        DroneController drone = Object.FindObjectsOfType<DroneController>().Single(d => d.hasAuthority);
+        Do("down A", "wait 1", "up A", "wait 0.2");
+        Assert.InRange(drone.transform.position.x, 9, 11);
+        Assert.Equal(drone.transform.position.x, Camera.main.transform.position.x);
+        Assert.Contains("Player/Drone/AnchorCenter/DroneSprite at " + drone.transform.position, Look(host));
+    }
 }
