@@ -134,6 +134,12 @@ namespace UnityEngine.Networking
                 case float f: writer.Write(f); break;
             }
         }
+
+        internal NetworkWriter WriteValues(params object[] values)
+        {
+            foreach (object value in values) WriteValue(value);
+            return this;
+        }
     }
 
     public class NetworkReader
@@ -358,25 +364,18 @@ namespace UnityEngine.Networking
 
         internal static void Call(Action action)
         {
-            try { action(); } catch (Exception e) { Engine.PrintException(e); }
+            try { action(); } catch (Exception e) { Engine.PrintException(e is TargetInvocationException t ? t.InnerException : e); }
         }
 
         // Runs a call that came in a message; the patched method it enters runs as written.
         static void Dispatch(Action action)
         {
             Weaver.dispatching = true;
-            try { action(); }
-            catch (TargetInvocationException e) { Engine.PrintException(e.InnerException); }
-            catch (Exception e) { Engine.PrintException(e); }
-            finally { Weaver.dispatching = false; }
+            Call(action);
+            Weaver.dispatching = false;
         }
 
-        internal static byte[] Message(params object[] values)
-        {
-            var writer = new NetworkWriter();
-            foreach (object value in values) writer.WriteValue(value);
-            return writer.ToArray();
-        }
+        internal static byte[] Message(params object[] values) => new NetworkWriter().WriteValues(values).ToArray();
 
         internal static void SendAll(char kind, byte[] payload)
         {
@@ -451,9 +450,7 @@ namespace UnityEngine.Networking
         {
             int prefab = Engine.assets.IndexOf(identity.gameObject.prefab);
             if (conn.link == null || prefab < 0) return;
-            var writer = new NetworkWriter();
-            foreach (object value in new object[] { identity.netId.Value, prefab, identity.transform.position, identity.transform.rotation, identity.owner == conn })
-                writer.WriteValue(value);
+            var writer = new NetworkWriter().WriteValues(identity.netId.Value, prefab, identity.transform.position, identity.transform.rotation, identity.owner == conn);
             foreach (NetworkBehaviour b in identity.Behaviours) b.OnSerialize(writer, true);
             conn.link.Send('S', writer.ToArray());
         }
@@ -482,7 +479,7 @@ namespace UnityEngine.Networking
         {
             var writer = new NetworkWriter();
             foreach (NetworkIdentity i in NetworkIdentity.All.Where(i => i.gameObject.prefab != null && which(i)))
-                foreach (object value in new object[] { i.netId.Value, i.transform.position, i.transform.rotation }) writer.WriteValue(value);
+                writer.WriteValues(i.netId.Value, i.transform.position, i.transform.rotation);
             return writer.ToArray();
         }
 
@@ -611,15 +608,12 @@ namespace UnityEngine.Networking
         {
             if (dispatching) return !(dispatching = false);
             bool rpc = __originalMethod.IsDefined(typeof(ClientRpcAttribute));
-            byte[] message = Net.Message(new object[] { methods.IndexOf((MethodInfo)__originalMethod), __instance.netId.Value }.Concat(__args).ToArray());
-            if (NetworkServer.active)
-            {
-                if (rpc) Net.SendAll('M', message);
-                return true;
-            }
-            if (rpc) Debug.LogError("RPC Function " + __originalMethod.Name + " called on client.");
+            if (NetworkServer.active && !rpc) return true;
+            if (!NetworkServer.active && rpc) { Debug.LogError("RPC Function " + __originalMethod.Name + " called on client."); return false; }
+            byte[] message = new NetworkWriter().WriteValues(methods.IndexOf((MethodInfo)__originalMethod), __instance.netId.Value).WriteValues(__args).ToArray();
+            if (rpc) Net.SendAll('M', message);
             else Net.SendCommand(__instance, 'M', message);
-            return false;
+            return rpc;
         }
 
         internal static IEnumerable<FieldInfo> SyncVars(Type type) => syncVars.Where(f => f.DeclaringType.IsAssignableFrom(type));
