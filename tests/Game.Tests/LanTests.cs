@@ -115,8 +115,7 @@ public class LanTests : Play
         Do("click ConnectButton");
         Assert.True(Until(() => Shows("NetworkPlayersText: Players: 2 | Viewers: 0")));
         host.Tell("press Return");
-        Assert.True(Until(() => Shows("Drones remaining: 2") && Shows("Phase 1: Gather humans") && Object.FindObjectsOfType<NPCController>().Length > 0));
-        Assert.False(Find("GameText"));
+        Assert.True(Until(() => Shows("Drones remaining: 2") && Shows("Phase 1: Gather humans") && Object.FindObjectsOfType<NPCController>().Length > 0 && !Find("GameText")));
         DroneController drone = Object.FindObjectsOfType<DroneController>().Single(d => d.hasAuthority);
         Do("down A", "wait 1", "up A", "wait 0.2");
         Assert.InRange(drone.transform.position.x, 9, 11);
