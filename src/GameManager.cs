@@ -297,8 +297,8 @@ public partial class GameManager : NetworkBehaviour {
                     drone.GameOver();
                 }
 
-                // The winning player will print "Victory!" on its screen
-                if (isLocalPlayerStillAlive())
+                // The winning player, not a viewer (who owns no drone), will print "Victory!" on its screen
+                if (isLocalPlayerStillAlive() && System.Array.Exists(drones, d => d.hasAuthority))
                 {
                     m_GameEndingScreen.SetActive(true);
                     GameObject endingText = GameObject.Find("EndingText");

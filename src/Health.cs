@@ -70,7 +70,7 @@ public partial class Health : NetworkBehaviour
             healthbar.SetActive(false);
             NPCController npc = GetComponent<NPCController>();
 
-            if (npc != null)
+            if (npc != null && !npc.IsDead)
             {
                 transform.Find("Sprite").GetComponent<Animator>().SetTrigger("LD");
                 //Authority transfer

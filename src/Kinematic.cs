@@ -44,7 +44,7 @@ public class Kinematic
     public static bool Flee(Movement m, Vector3 target)
     {
         Vector3 direction = m.Position - target;
-        if ( direction.magnitude < m.MaxVelocity * Time.deltaTime )
+        if ( direction == Vector3.zero )
         {
             m.Position = target;
             m.Velocity = Vector3.zero;

@@ -27,6 +27,7 @@ public partial class LauncherMissile : NetworkBehaviour
     public GameObject AOE;
     public GameObject ExplosionPrefab;
     private Movement movement;
+    private bool exploded;
 
     void Awake()
     {
@@ -45,8 +46,9 @@ public partial class LauncherMissile : NetworkBehaviour
             return;
         }
         
-        if ((notArrived && AOE != null) || movement.MaxVelocity < .5f)
+        if (!exploded && ((notArrived && AOE != null) || movement.MaxVelocity < .5f))
         {            
+            exploded = true;
             if (movement.MaxVelocity < .5f)
             {
                 AOE.transform.position = movement.Position;

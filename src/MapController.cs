@@ -69,7 +69,7 @@ public partial class MapController : MonoBehaviour
     {
         foreach (GameObject mObject in GameObject.FindGameObjectsWithTag("Object"))
         {
-            mObject.transform.rotation = Quaternion.Euler(new Vector3(mObject.transform.rotation.x, mObject.transform.rotation.y, Random.Range(0, 180)));
+            mObject.transform.rotation = Quaternion.Euler(new Vector3(mObject.transform.rotation.eulerAngles.x, mObject.transform.rotation.eulerAngles.y, Random.Range(0, 180)));
             var randomScale = mObject.transform.localScale.x * Random.Range(0.85f, 1.15f);
             mObject.transform.localScale = new Vector3(randomScale, randomScale, 1);
 

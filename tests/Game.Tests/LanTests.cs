@@ -83,6 +83,12 @@ public class LanTests : Play
         Assert.True(Shows("PlayersRemaining: Drones remaining: 2"));
         Assert.True(Shows("ZoneClosing: Phase 1: Gather humans"));
         Assert.Contains("size 200", Look(viewer));
+
+        drones.Single(d => !d.hasAuthority).GetComponent<Health>().Cmd_TakeDamage(1000);
+        Assert.True(Until(() => Shows("EndingText: Victory!") && viewer.Screen.Contains("Drones remaining: 1")));
+        Look(viewer);
+        Assert.DoesNotContain("Victory!", viewer.Screen);
+        Assert.DoesNotContain("Defeat!", viewer.Screen);
     }
 
     [Fact]

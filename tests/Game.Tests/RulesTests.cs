@@ -67,6 +67,29 @@ public class RulesTests : Play
     }
 
     [Fact]
+    public void ANPCKilledTwiceInOneFrameDropsOneGun()
+    {
+        NPCController npc = SpawnNpc(new Vector3(0, -30, 0), 2);
+        Do("wait 0.05");
+        npc.GetComponent<Health>().Cmd_TakeDamage(100);
+        npc.GetComponent<Health>().Cmd_TakeDamage(100);
+        Do("wait 0.1");
+        Assert.True(npc.IsDead);
+        Assert.Single(Object.FindObjectsOfType<GroundGun>());
+    }
+
+    [Fact]
+    public void AFreeNPCFleesAThreatWithinOneStepOfIt()
+    {
+        NPCController npc = SpawnNpc(new Vector3(0, -30, 0));
+        Do("wait 0.05");
+        Movement movement = npc.GetComponent<Movement>();
+        Vector3 threat = movement.Position + new Vector3(0.01f, 0, 0);
+        Kinematic.Flee(movement, threat);
+        Assert.True((movement.Position - threat).magnitude > 0.1f);
+    }
+
+    [Fact]
     public void AGunFiresAtOnceThenOnItsIntervalAcrossItsSprayAndNotWhileStunned()
     {
         NPCController npc = SpawnNpc(new Vector3(0, -30, 0), 4);
