@@ -82,7 +82,6 @@ public class RulesTests : Play
     public void AFreeNPCFleesAThreatWithinOneStepOfIt()
     {
         NPCController npc = SpawnNpc(new Vector3(0, -30, 0));
-        Do("wait 0.05");
         Movement movement = npc.GetComponent<Movement>();
         Vector3 threat = movement.Position + new Vector3(0.01f, 0, 0);
         Kinematic.Flee(movement, threat);
