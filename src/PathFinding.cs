@@ -11,6 +11,7 @@ public partial class PathFinding : MonoBehaviour {
 	private static string[] layerMasks = {"Objects", "Nodes", "Water"};
 	public float distanceTreshold;
 	private static GameObject[] nodes;
+	private static System.Random rnd = new System.Random();
 
 	void Start () {
 		nodes = GameObject.FindGameObjectsWithTag("PathNode");	
@@ -172,7 +173,6 @@ public partial class PathFinding : MonoBehaviour {
 
 	static public GameObject GetRandomNode()
 	{
-		System.Random rnd = new System.Random();
 		int i = rnd.Next(nodes.Length);
 		return nodes[i];
 	}
