@@ -606,7 +606,7 @@ namespace UnityEngine.Networking
 
         static bool Prefix(NetworkBehaviour __instance, MethodBase __originalMethod, object[] __args)
         {
-            if (dispatching) return !(dispatching = false);
+            if (dispatching) { dispatching = false; return true; }
             bool rpc = __originalMethod.IsDefined(typeof(ClientRpcAttribute));
             if (NetworkServer.active && !rpc) return true;
             if (!NetworkServer.active && rpc) { Debug.LogError("RPC Function " + __originalMethod.Name + " called on client."); return false; }
